@@ -37,6 +37,9 @@ namespace MailWrapper
             message.From = new MailAddress(sender);
 
             message.To.Add(receiver);
+            // The writer's own address, so that an answer reaches them rather than the sender account.
+            if (!string.IsNullOrEmpty(from))
+                message.ReplyToList.Add(from);
 
             message.Subject = subject;
             // A null or empty name gives a body starting "From: Unknown" and a newline.

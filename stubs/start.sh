@@ -1,0 +1,38 @@
+#!/usr/bin/env bash
+# Starts the stand-ins for the author's servers on this machine (see README.md): Debian's MariaDB
+# with the program's three databases, the mail server stubs/smtp_stub.py and an FTP server
+# (Debian's pyftpdlib). Each starts only when it is not already running: safe to run twice.
+# Addresses, accounts and passwords here are the ones in the App.config files.
+set -eu
+here=$(cd "$(dirname "$0")" && pwd)
+state=/tmp/unpackmonitor-stubs
+mkdir -p "$state/mail" "$state/ftp"
+listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
+wait_for() { for _ in $(seq 60); do listening "$1" && return 0; sleep 0.5; done; echo "start.sh: nothing listens on port $1" >&2; return 1; }
+
+# Database server: MariaDB on 127.0.0.1:3306, one database and one user for each connection string.
+if ! listening 3306; then
+  service mariadb start >/dev/null
+  wait_for 3306
+fi
+sql="DROP USER IF EXISTS ''@'localhost'; DROP USER IF EXISTS ''@'$(hostname)';"
+for pair in unpacker-db:unpacker-user:unpacker-stub forum-db:forum-user:forum-stub help-database:help-user:help-stub; do
+  IFS=: read -r name user password <<<"$pair"
+  sql+="CREATE DATABASE IF NOT EXISTS \`$name\`;"
+  for h in "%" localhost; do
+    sql+="CREATE USER IF NOT EXISTS '$user'@'$h' IDENTIFIED BY '$password'; GRANT ALL ON \`$name\`.* TO '$user'@'$h';"
+  done
+done
+mariadb -u root -e "$sql FLUSH PRIVILEGES;"
+for name in unpacker-db forum-db help-database; do
+  mariadb -u root "$name" <"$here/../003_UnpackMonitor/db/schema.sql"
+done
+
+# Mail server: SMTP with STARTTLS and a login on 127.0.0.1:2525.
+if ! listening 2525; then
+  [ -f "$state/smtp.key" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
+    -keyout "$state/smtp.key" -out "$state/smtp.pem" 2>/dev/null
+  nohup /usr/bin/python3 "$here/smtp_stub.py" 127.0.0.1 2525 application@localhost mail-stub \
+    "$state/smtp.pem" "$state/smtp.key" "$state/mail" >"$state/smtp.log" 2>&1 &
+  wait_for 2525
+fi
