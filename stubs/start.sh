@@ -36,3 +36,10 @@ if ! listening 2525; then
     "$state/smtp.pem" "$state/smtp.key" "$state/mail" >"$state/smtp.log" 2>&1 &
   wait_for 2525
 fi
+
+# FTP server: pyftpdlib on 127.0.0.1:2121, one user whose login folder is $state/ftp.
+if ! listening 2121; then
+  nohup /usr/bin/python3 -m pyftpdlib -i 127.0.0.1 -p 2121 -w -u unpackmonitor -P ftp-stub -d "$state/ftp" \
+    >"$state/ftp.log" 2>&1 &
+  wait_for 2121
+fi
