@@ -22,8 +22,7 @@ using NorleTec;
 using Serializer;
 using FileHolder;
 using UnpackMonitor.Windows;
-using ShellHandler;
-using UnpackMonitor.About;
+using UnpackMonitor.Constants;
 using Configuration;
 using Monitor = NorleTec.Monitor;
 using Settings = Configuration.Settings;
@@ -135,7 +134,7 @@ namespace UnpackMonitor
 
 
             disabled.IsChecked = true; // default checked
-            mySql = new MySqlHandler("Data Source=203.0.113.10;Initial Catalog=<DB_NAME>;Persist Security Info=True;User ID=<DB_USER>;Password=<DB_PASSWORD>;");
+            mySql = new MySqlHandler(ConstantStrings.ConnectionString);
 
             if (_config.StandardSettings.Registered == false)
                 Registered();
@@ -560,7 +559,7 @@ namespace UnpackMonitor
 
                 if (!_config.StandardSettings.NotifyOnUpdate)
                 {
-                    MySqlHandler mySql = new MySqlHandler("203.0.113.10", "<DB_NAME>", "<DB_USER>", "<DB_PASSWORD>");
+                    MySqlHandler mySql = new MySqlHandler(ConstantStrings.ConnectionString);
 
                     mySql.ExecuteQuery(string.Format("INSERT UserRegistration SET timestamp = '{0}', status = '{1}', version = '{2}'", DateTime.Now.ToString(), "Updated", EscapeSql(_config.Version)));
                     Shutdown();
@@ -594,7 +593,7 @@ namespace UnpackMonitor
         {
             if (System.Windows.MessageBox.Show("A new version is available, do you wish to update?", "Update", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                MySqlHandler mySql = new MySqlHandler("203.0.113.10", "<DB_NAME>", "<DB_USER>", "<DB_PASSWORD>");
+                MySqlHandler mySql = new MySqlHandler(ConstantStrings.ConnectionString);
                 mySql.ExecuteQuery(string.Format("INSERT UserRegistration SET timestamp = '{0}', status = '{1}', version = '{2}'", DateTime.Now.ToString(), "Updated", EscapeSql(_config.Version)));
 
                 Shutdown();
@@ -746,7 +745,7 @@ namespace UnpackMonitor
             try
             {
                 Contact contact = (Contact)obj;
-                MailWrapper.MailWrapper mailWrapper = new MailWrapper.MailWrapper("application@sample-dev.example", "<MAIL_PASSWORD>", "mail.sample-dev.example", 587);
+                MailWrapper.MailWrapper mailWrapper = new MailWrapper.MailWrapper(ConstantStrings.MailAccount, ConstantStrings.MailPassword, ConstantStrings.SMTP, ConstantStrings.SMTPPort);
                 string forumThread = CreateNewThread(contact.Subject, contact.MailMessage, contact.ContactName);
                 mailWrapper.SendMail("unpackMonitor@sample-dev.example", "Bug " + contact.Subject, contact.MailMessage + "\n " + forumThread + "\nVersion: " + _config.Version, contact.ContactName, contact.From, "umlog.txt");
 
@@ -768,7 +767,7 @@ namespace UnpackMonitor
         {
             try
             {
-                MySqlHandler mySql = new MySqlHandler("Data Source=203.0.113.10;Initial Catalog=<FORUM_DB_NAME>;Persist Security Info=True;User ID=<FORUM_DB_USER>;Password=<FORUM_DB_PASSWORD>;");
+                MySqlHandler mySql = new MySqlHandler(ConstantStrings.ForumConnectionString);
                 DataTable table = mySql.ExecuteQueryWithReponseData("SELECT topic_id FROM phpbb_topics ORDER BY topic_id DESC LIMIT 1");
 
                 int topicID = 0;
@@ -826,7 +825,7 @@ namespace UnpackMonitor
 
             if (contact.Sent)
             {
-                MailWrapper.MailWrapper mailWrapper = new MailWrapper.MailWrapper("application@sample-dev.example", "<MAIL_PASSWORD>", "mail.sample-dev.example", 587);
+                MailWrapper.MailWrapper mailWrapper = new MailWrapper.MailWrapper(ConstantStrings.MailAccount, ConstantStrings.MailPassword, ConstantStrings.SMTP, ConstantStrings.SMTPPort);
                 mailWrapper.SendMail("unpackMonitor@sample-dev.example", "Feature " + contact.Subject, contact.MailMessage, contact.ContactName, contact.From, "");
             }
         }

@@ -1,3 +1,5 @@
+using System.Configuration;
+
 namespace UnpackMonitor.Constants
 {
     public static class ConstantStrings
@@ -9,22 +11,19 @@ namespace UnpackMonitor.Constants
             "\nI'll look over the issue, and comment the thread." + 
             "\n\n// Jordan Sample";
 
-        public const string ConnectionString = "Data Source=203.0.113.10;Initial Catalog=unpacker-db;"
-            + "Persist Security Info=True;User ID=unpacker-user;Password=<database-password>;";
+        // The servers' addresses and logins come from the program's App.config.
+        public static readonly string ConnectionString = ConfigurationManager.ConnectionStrings["unpacker-db"].ConnectionString;
 
-        public const string ForumConnectionString = "Data Source=203.0.113.10;Initial Catalog=forum-db;" 
-            + "Persist Security Info=True;User ID=forum-user;Password=<forum-database-password>;";
+        public static readonly string ForumConnectionString = ConfigurationManager.ConnectionStrings["forum-db"].ConnectionString;
 
-        public const string SMTP = "mail.example";
+        public static readonly string HelpConnectionString = ConfigurationManager.ConnectionStrings["help-database"].ConnectionString;
 
-        public const int SMTPPort = 587;
+        public static readonly string SMTP = ConfigurationManager.AppSettings["smtp-host"];
 
-#if DEBUG
-        public const string MailAccount = "debug@mail.example";
-#else
-        public const string MailAccount = "application@mail.example";
-#endif
+        public static readonly int SMTPPort = int.Parse(ConfigurationManager.AppSettings["smtp-port"]);
 
-        public const string MailPassword = "<mail-password>";
+        public static readonly string MailAccount = ConfigurationManager.AppSettings["mail-account"];
+
+        public static readonly string MailPassword = ConfigurationManager.AppSettings["mail-password"];
     }
 }

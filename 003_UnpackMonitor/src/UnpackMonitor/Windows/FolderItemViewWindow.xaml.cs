@@ -21,7 +21,7 @@ namespace UnpackMonitor.Windows
 
          private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            // A zero or negative interval falls back to 10 seconds, matching the fallback applied
+            // A zero or negative interval falls back to 10 minutes, matching the fallback applied
             // when the window closes.
             timeInterval = timeInterval > 0 ? timeInterval : 10;
             programToLaunch.Text = LaunchProgram;
@@ -51,7 +51,7 @@ namespace UnpackMonitor.Windows
              // undefined enum value throws here, while the window is loading.
              switch (deleteMode)
             {
-                case DeleteMode.Permanently:
+                case DeleteMode.Permanent:
                     PermanentlyDelete.IsChecked = true;
                     break;
                 case DeleteMode.Recycle:
@@ -125,7 +125,7 @@ namespace UnpackMonitor.Windows
             
             try
             {
-                // A non-numeric interval or 0 both become 10 seconds. A negative number is stored
+                // A non-numeric interval or 0 both become 10 minutes. A negative number is stored
                 // as it is, and only corrected to 10 the next time the window loads.
                 timeInterval = int.Parse(timeScanInterval.Text);
                 timeInterval = timeInterval == 0 ? 10 : timeInterval;
@@ -156,7 +156,7 @@ namespace UnpackMonitor.Windows
             }
             else if (PermanentlyDelete.IsChecked == true)
             {
-                deleteMode = DeleteMode.Permanently;
+                deleteMode = DeleteMode.Permanent;
             }
             else if (RecycleBin.IsChecked == true)
             {

@@ -3,6 +3,7 @@ using System.Data;
 using System.Windows;
 using System.Windows.Controls;
 using Serializer;
+using UnpackMonitor.Constants;
 
 namespace UnpackMonitor.Windows
 {
@@ -20,7 +21,7 @@ namespace UnpackMonitor.Windows
         {
             InitializeComponent();
             topicsList.SelectionChanged += new SelectionChangedEventHandler(topicsList_SelectionChanged);
-            mysql = new MySqlHandler("Data Source=203.0.113.10;Initial Catalog=help-database;Persist Security Info=True;User ID=help-user;Password=<password>;");
+            mysql = new MySqlHandler(ConstantStrings.HelpConnectionString);
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
