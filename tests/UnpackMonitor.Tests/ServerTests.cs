@@ -54,6 +54,8 @@ namespace UnpackMonitor.Tests
             File.WriteAllText(config, "<configuration><connectionStrings><add name=\"unpacker-db\" connectionString=\""
                 + "Data Source=127.0.0.1;Port=1;Initial Catalog=unpacker-db;User ID=nobody;Connect Timeout=2;\" /></connectionStrings></configuration>");
             AppDomain domain = AppDomain.CreateDomain("unreachable", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+            string message = "unreachable " + Guid.NewGuid().ToString("N");
+            domain.SetData("message", message);
             try
             {
                 domain.DoCallBack(NoteWithStoreInDb);
@@ -62,12 +64,14 @@ namespace UnpackMonitor.Tests
             {
                 AppDomain.Unload(domain);
             }
-            Assert.Contains(File.ReadAllLines(ErrorLogger.LogFile), line => line.EndsWith("SYSTEM: database unreachable"));
+            Assert.Contains(File.ReadAllLines(ErrorLogger.LogFile), line => line.EndsWith("SYSTEM: " + message));
+            MySqlHandler mysql = new MySqlHandler(Connection("unpacker-db"));
+            Assert.Equal("0", mysql.ExecuteQuerySingleStringResponse(string.Format("SELECT COUNT(*) FROM ErrorLog WHERE message = '{0}'", message)));
         }
 
         private static void NoteWithStoreInDb()
         {
-            ErrorLogger.noteError("database unreachable", ErrorLogger.LogType.SYSTEM, true);
+            ErrorLogger.noteError((string)AppDomain.CurrentDomain.GetData("message"), ErrorLogger.LogType.SYSTEM, true);
         }
 
         [Fact]

@@ -57,8 +57,11 @@ namespace UnpackMonitor.Tests
             work.Archive(ArchiveType.Tar, CompressionType.GZip, Path.Combine(watched, "two.tar.gz"), Path.Combine("dir", "tarred.txt"), "tar");
             work.Iso(Path.Combine(watched, "three.iso"), "iso.txt", "iso");
             byte[] split = work.Split(work.Zip(Path.Combine(watched, "four.zip"), "split.txt", "split"));
+            // Later volumes of sets whose first volume is missing: never taken on their own.
+            Workspace.Write(Path.Combine(watched, "film.part2.rar"), "volume");
+            Workspace.Write(Path.Combine(watched, "film.r00"), "volume");
 
-            Monitor monitor = NewMonitor(".zip", ".gz", ".iso", ".001");
+            Monitor monitor = NewMonitor(".zip", ".gz", ".iso", ".001", ".rar", ".r00");
             List<string> statuses = new List<string>();
             int listChanged = 0;
             List<int> scanDone = new List<int>();
@@ -82,7 +85,7 @@ namespace UnpackMonitor.Tests
             Assert.Equal(split, File.ReadAllBytes(Path.Combine(unpacked, "four.zip")));
             foreach (string name in new[] { "one.zip", "two.tar.gz", "three.iso", "four.zip.001" })
                 Assert.Equal(new[] { "TESTING", "UNPACKING", "DONE" }, statuses.Where(s => s.StartsWith(name + " ")).Select(s => s.Split(' ')[1]));
-            Assert.DoesNotContain(statuses, s => s.StartsWith("four.zip.002"));
+            Assert.DoesNotContain(statuses, s => s.StartsWith("film."));
             Assert.True(listChanged >= 2);
             Assert.Equal(new[] { monitor.MonitorID }, scanDone);
 
