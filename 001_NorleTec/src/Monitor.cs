@@ -208,8 +208,7 @@ namespace NorleTec
                 }
                 catch (Exception ex)
                 {
-                    if (UseDeveloperLog)
-                        ErrorLogger.noteError("Monitor.Run: " + ex.Message, ErrorLogger.LogType.SYSTEM, SaveInformationInDb);
+                    LogError("Monitor.Run", ex);
                 }
                 scanSignal.WaitOne(TimeSpan.FromMinutes(Math.Max(TimeInterval, 1)));
             }
@@ -290,8 +289,7 @@ namespace NorleTec
                 }
                 catch (Exception ex)
                 {
-                    if (UseDeveloperLog)
-                        ErrorLogger.noteError("Monitor.DeleteArchive: " + ex.Message, ErrorLogger.LogType.SYSTEM, SaveInformationInDb);
+                    LogError("Monitor.DeleteArchive", ex);
                 }
             }
         }
@@ -370,6 +368,12 @@ namespace NorleTec
         {
             if (UseLogging)
                 ErrorLogger.noteError(message, ErrorLogger.LogType.USER, SaveInformationInDb);
+        }
+
+        private void LogError(string where, Exception ex)
+        {
+            if (UseDeveloperLog)
+                ErrorLogger.noteError(where + ": " + ex.Message, ErrorLogger.LogType.SYSTEM, SaveInformationInDb);
         }
 
         private void RaiseListChanged()

@@ -291,7 +291,6 @@ namespace UnpackMonitor.Tests
             work.Zip(Path.Combine(watched, "done.zip"), "done.txt", "done");
             Monitor monitor = NewMonitor();
             monitor.MonitorID = 5000;
-            monitor.FTPHost = null;
             using (Workspace.Run(monitor))
             {
             }

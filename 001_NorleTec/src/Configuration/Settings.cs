@@ -21,7 +21,9 @@ namespace Configuration
         /// <summary>
         /// The program's version, as double.ToString() gives it in the current culture.
         /// </summary>
-        public static readonly string CurrentVersion = 2.7.ToString();
+        public static readonly string CurrentVersion = VersionNumber.ToString();
+
+        private const double VersionNumber = 2.7;
 
         private static Settings instance;
 
@@ -92,8 +94,7 @@ namespace Configuration
 
             string fileVersion = loaded.Version;
             double version;
-            double current;
-            if (double.TryParse(fileVersion, out version) && double.TryParse(CurrentVersion, out current) && version < current)
+            if (double.TryParse(fileVersion, out version) && version < VersionNumber)
             {
                 loaded.Version = CurrentVersion;
                 OldSettings oldSettingsFile = OldSettingsFile;
