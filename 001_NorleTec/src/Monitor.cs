@@ -278,7 +278,7 @@ namespace NorleTec
             lock (files)
             {
                 DoneFiles.Add(file.FullPath);
-                if (file.RarStatus == CompressedFile.Status.DONE && DeleteFilesFromList)
+                if (DeleteFilesFromList)
                     files.Remove(file);
             }
             if (file.RarStatus == CompressedFile.Status.DONE && DeleteRarFiles)

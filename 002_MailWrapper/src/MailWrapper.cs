@@ -38,8 +38,15 @@ namespace MailWrapper
 
             message.To.Add(receiver);
             // The writer's own address, so that an answer reaches them rather than the sender account.
-            if (!string.IsNullOrEmpty(from))
-                message.ReplyToList.Add(from);
+            // Text that is not an address (a typo in the Contact window) is left out; the mail still goes.
+            try
+            {
+                if (!string.IsNullOrEmpty(from))
+                    message.ReplyToList.Add(from);
+            }
+            catch (FormatException)
+            {
+            }
 
             message.Subject = subject;
             // A null or empty name gives a body starting "From: Unknown" and a newline.

@@ -3,7 +3,6 @@ using System.Configuration;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Net;
 using NorleTec;
 using Serializer;
 using Xunit;
@@ -75,10 +74,8 @@ namespace UnpackMonitor.Tests
         }
 
         [Fact]
-        public void SendMailDeliversWithReplyToAndAttachmentAndFailsOnARefusedLogin()
+        public void SendMailDeliversWithReplyToAndAttachmentSkipsAnAddressTypoAndFailsOnARefusedLogin()
         {
-            // The stand-in's certificate is self-signed.
-            ServicePointManager.ServerCertificateValidationCallback = delegate { return true; };
             string host = ConfigurationManager.AppSettings["smtp-host"];
             int port = int.Parse(ConfigurationManager.AppSettings["smtp-port"]);
             string account = ConfigurationManager.AppSettings["mail-account"];
@@ -96,6 +93,11 @@ namespace UnpackMonitor.Tests
             Assert.Contains("It stopped unpacking", kept);
             Assert.Contains("umlog.txt", kept);
             Assert.Contains(Convert.ToBase64String(File.ReadAllBytes(attachment)), kept);
+
+            // A typo in the writer's address: the mail still goes, without Reply-To.
+            Assert.True(mail.SendMail("unpackMonitor@sample-dev.example", "Typo " + subject, "text", "Sam", "writer at example.org", ""));
+            string typo = Directory.GetFiles(ConfigurationManager.AppSettings["mail-spool"], "*.eml").Select(File.ReadAllText).Single(text => text.Contains("Typo " + subject));
+            Assert.DoesNotContain("Reply-To", typo);
 
             MailWrapper.MailWrapper refused = new MailWrapper.MailWrapper(account, "not the password", host, port);
             Assert.False(refused.SendMail("unpackMonitor@sample-dev.example", subject, "text", "Sam", "writer@example.org", ""));

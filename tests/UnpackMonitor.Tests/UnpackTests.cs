@@ -60,14 +60,18 @@ namespace UnpackMonitor.Tests
             // Later volumes of sets whose first volume is missing: never taken on their own.
             Workspace.Write(Path.Combine(watched, "film.part2.rar"), "volume");
             Workspace.Write(Path.Combine(watched, "film.r00"), "volume");
+            Workspace.Write(Path.Combine(watched, "broken.zip"), "not an archive at all");
 
             Monitor monitor = NewMonitor(".zip", ".gz", ".iso", ".001", ".rar", ".r00");
+            monitor.DeleteFilesFromList = true;
             List<string> statuses = new List<string>();
             int listChanged = 0;
+            List<CompressedFile> lastList = null;
             List<int> scanDone = new List<int>();
             monitor.ListChanged += list =>
             {
                 listChanged++;
+                lastList = list;
                 foreach (CompressedFile file in list)
                 {
                     file.statusChanged -= Record;
@@ -86,6 +90,9 @@ namespace UnpackMonitor.Tests
             foreach (string name in new[] { "one.zip", "two.tar.gz", "three.iso", "four.zip.001" })
                 Assert.Equal(new[] { "TESTING", "UNPACKING", "DONE" }, statuses.Where(s => s.StartsWith(name + " ")).Select(s => s.Split(' ')[1]));
             Assert.DoesNotContain(statuses, s => s.StartsWith("film."));
+            Assert.Equal("BROKEN", statuses.Last(s => s.StartsWith("broken.zip ")).Split(' ')[1]);
+            // With DeleteFilesFromList, DONE and BROKEN archives both leave the list, as Window1 drops their rows.
+            Assert.Empty(lastList);
             Assert.True(listChanged >= 2);
             Assert.Equal(new[] { monitor.MonitorID }, scanDone);
 

@@ -52,7 +52,7 @@ namespace UnpackMonitor
 
 
         private static string fileWatcherPath = @"c:\";
-        private static string updateLocation = "http://sample-dev.example/UnpackMonitor/update";
+        private static string updateLocation = ConstantStrings.UpdateLocation;
 
         public Window1()
         {
@@ -98,6 +98,7 @@ namespace UnpackMonitor
             _config = Settings.Singleton();
 
             configurate();
+            addDirectoryFromArg(addMonitorFolderAtStartup, addUnpackFolderAtStartup, 10);
 
             RarfilesView.DataContext = fileCollection;
             FolderView.DataContext = folderCollection;
@@ -1057,6 +1058,9 @@ namespace UnpackMonitor
                 monitorCollection[monitorCollection.Count - 1].PasswordPath = _config.StandardSettings.StandardMonitorSettings.PasswordPath;
                 monitorCollection[monitorCollection.Count - 1].UseOverwrite = folderItemView.UseOverWrite;
                 monitorCollection[monitorCollection.Count - 1].FTPHost = folderItemView.GetFtpHost();
+                monitorCollection[monitorCollection.Count - 1].UseSubTree = folderItemView.UseSubTree;
+                monitorCollection[monitorCollection.Count - 1].UseMediaSize = folderItemView.UseMediaSizeFilter;
+                monitorCollection[monitorCollection.Count - 1].MediaSize = folderItemView.MediaSize;
 
                 if (folderItemView.UnpackRar == true)
                 {
@@ -1128,6 +1132,7 @@ namespace UnpackMonitor
                                                                                 m.ApprovedFiles.Add(".7z");
                                                                                 m.ApprovedFiles.Add(".zip");
                                                                                 m.ApprovedFiles.Add(".iso");
+                                                                                m.MediaFiles = _mediaTypes.customSelectedMedias;
 
                                                                                 m.ListChanged += Window1_ListChanged;
                                                                                 m.ScanDone += Window1_ScanDone;

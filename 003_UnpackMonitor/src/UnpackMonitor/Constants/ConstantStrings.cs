@@ -25,5 +25,7 @@ namespace UnpackMonitor.Constants
         public static readonly string MailAccount = ConfigurationManager.AppSettings["mail-account"];
 
         public static readonly string MailPassword = ConfigurationManager.AppSettings["mail-password"];
+
+        public static readonly string UpdateLocation = ConfigurationManager.AppSettings["update-location"];
     }
 }
