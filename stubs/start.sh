@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the stand-ins for the author's servers on this machine (see README.md): Debian's MariaDB
 # with the program's three databases, the mail server stubs/smtp_stub.py, an FTP server
-# (Debian's pyftpdlib) and the update server (Python's http.server on stubs/update). Each starts only when it is not already running: safe to run twice.
+# (Debian's pyftpdlib) and the update server (Python's http.server on stubs/update). Each starts
+# only when it is not already running: safe to run twice.
 # Addresses, accounts and passwords here are the ones in the App.config files.
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
