@@ -86,7 +86,7 @@ namespace UnpackMonitor.Tests
             MailWrapper.MailWrapper mail = new MailWrapper.MailWrapper(account, ConfigurationManager.AppSettings["mail-password"], host, port);
             Assert.True(mail.SendMail("unpackMonitor@sample-dev.example", subject, "It stopped unpacking", "Sam", "writer@example.org", attachment));
 
-            string kept = Directory.GetFiles(ConfigurationManager.AppSettings["mail-spool"], "*.eml").Select(File.ReadAllText).Single(text => text.Contains(subject));
+            string kept = Kept(subject);
             Assert.Contains("To: unpackMonitor@sample-dev.example", kept);
             Assert.Contains("Reply-To: writer@example.org", kept);
             Assert.Contains("From: Sam", kept);
@@ -96,11 +96,16 @@ namespace UnpackMonitor.Tests
 
             // A typo in the writer's address: the mail still goes, without Reply-To.
             Assert.True(mail.SendMail("unpackMonitor@sample-dev.example", "Typo " + subject, "text", "Sam", "writer at example.org", ""));
-            string typo = Directory.GetFiles(ConfigurationManager.AppSettings["mail-spool"], "*.eml").Select(File.ReadAllText).Single(text => text.Contains("Typo " + subject));
-            Assert.DoesNotContain("Reply-To", typo);
+            Assert.DoesNotContain("Reply-To", Kept("Typo " + subject));
 
             MailWrapper.MailWrapper refused = new MailWrapper.MailWrapper(account, "not the password", host, port);
             Assert.False(refused.SendMail("unpackMonitor@sample-dev.example", subject, "text", "Sam", "writer@example.org", ""));
+
+            // The one mail in the stand-in's spool that holds the text.
+            string Kept(string text)
+            {
+                return Directory.GetFiles(ConfigurationManager.AppSettings["mail-spool"], "*.eml").Select(File.ReadAllText).Single(eml => eml.Contains(text));
+            }
         }
     }
 }
