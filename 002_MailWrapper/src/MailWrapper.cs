@@ -76,6 +76,13 @@ namespace MailWrapper
             {
                 return false;
             }
+            finally
+            {
+                // Lets go of the attachment's file and the connection, whether the mail went or not.
+                message.Attachments.Dispose();
+                message.Dispose();
+                client.Dispose();
+            }
 
             return true;
         }

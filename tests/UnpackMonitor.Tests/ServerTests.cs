@@ -93,6 +93,8 @@ namespace UnpackMonitor.Tests
             Assert.Contains("It stopped unpacking", kept);
             Assert.Contains("umlog.txt", kept);
             Assert.Contains(Convert.ToBase64String(File.ReadAllBytes(attachment)), kept);
+            // The attachment is let go once the mail is sent: the program goes on writing its log.
+            File.AppendAllText(attachment, "a later line");
 
             // A typo in the writer's address: the mail still goes, without Reply-To.
             Assert.True(mail.SendMail("unpackMonitor@sample-dev.example", "Typo " + subject, "text", "Sam", "writer at example.org", ""));
