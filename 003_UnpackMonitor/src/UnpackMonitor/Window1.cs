@@ -257,6 +257,7 @@ namespace UnpackMonitor
         {
             ErrorLogger.noteError("Global: " + e.Exception.Message, ErrorLogger.LogType.SYSTEM, false);
             ErrorLogger.noteError("Global: " + e.Exception.StackTrace, ErrorLogger.LogType.SYSTEM, false);
+            e.Handled = true;
 
             SysTrayApp_PauseAllDirectories();
             SysTrayApp_ResumeAllPausedDirectories();
@@ -291,6 +292,7 @@ namespace UnpackMonitor
 
         public void IsProcessRunning()
         {
+            bool handingOver = false;
             try
             {
                 Process[] allProcesses = Process.GetProcesses();
@@ -304,6 +306,8 @@ namespace UnpackMonitor
                         {
                             Close();
                         }
+                        else
+                            handingOver = true;
 
                         fileWatcher.Created -= fileWatcher_Created;
                         StreamWriter swAddInfo = File.CreateText(fileWatcherPath + "addMonitor.txt");
@@ -318,7 +322,11 @@ namespace UnpackMonitor
             }
             catch (System.Exception ex)
             { 
-                
+                // Noted; when the hand-over of the folders failed, this second instance still closes, so
+                // that two do not unpack the same folders and overwrite each other's settings.
+                ErrorLogger.noteError("Window1.IsProcessRunning: " + ex.Message, ErrorLogger.LogType.SYSTEM, false);
+                if (handingOver)
+                    Close();
             }
         }
 
@@ -499,10 +507,11 @@ namespace UnpackMonitor
                 double updateVersion = -1;
                 double currentVersion = -2;
                 string versionStringServer = "";
+                Stream stream = null;
 
                 try
                 {
-                    Stream stream = webclient.OpenRead(string.Format("{0}/version.txt", updateLocation));
+                    stream = webclient.OpenRead(string.Format("{0}/version.txt", updateLocation));
 
                     StreamReader reader = new StreamReader(stream);
 
@@ -533,6 +542,12 @@ namespace UnpackMonitor
                             ErrorLogger.noteError("Not able to connect to server", ErrorLogger.LogType.USER, _config.StandardSettings.StandardMonitorSettings.StoreInformationInDb);
                         }
                     }
+                }
+                finally
+                {
+                    // The response is closed also when reading it failed.
+                    if (stream != null)
+                        stream.Close();
                 }
 
                 Thread.Sleep(3600000 * timer);
@@ -780,7 +795,7 @@ namespace UnpackMonitor
                 topicID++;
 
                 string query = "INSERT INTO phpbb_posts (`topic_id`,`forum_id`,`poster_id`, `poster_ip`, `post_time`, `post_username`, `post_subject`, `post_text`) VALUES (";
-                query += "'" + topicID + "','5','57', '127.0.0.1'," + DateTime.Now.Ticks.ToString();
+                query += "'" + topicID + "','5','57', '127.0.0.1'," + DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
                 query += ",'" + EscapeSql(user);
 
                 query += "', '" + EscapeSql(issueTitle);
@@ -795,7 +810,7 @@ namespace UnpackMonitor
 
                 string postID = table2.Rows[0][0].ToString();
 
-                string query2 = "INSERT INTO `phpbb_topics` (`forum_id`, `topic_title`, `topic_poster`, `topic_time`, `topic_first_post_id`, `topic_first_poster_name`) VALUES ( '5', '" + EscapeSql(issueTitle) + "', '57', " + DateTime.Now.Ticks.ToString() + ", '" + EscapeSql(postID) + "', '" + EscapeSql(user) + "')";
+                string query2 = "INSERT INTO `phpbb_topics` (`forum_id`, `topic_title`, `topic_poster`, `topic_time`, `topic_first_post_id`, `topic_first_poster_name`) VALUES ( '5', '" + EscapeSql(issueTitle) + "', '57', " + DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString() + ", '" + EscapeSql(postID) + "', '" + EscapeSql(user) + "')";
 
                 mySql.ExecuteQuery(query2);
 
@@ -940,7 +955,10 @@ namespace UnpackMonitor
             foreach (Monitor item in monitorCollection)
             {
                 item.KeepAlive = true;
+                // Once each, however often the monitors are started.
+                item.ScanDone -= Window1_ScanDone;
                 item.ScanDone += Window1_ScanDone;
+                item.ListChanged -= Window1_ListChanged;
                 item.ListChanged += Window1_ListChanged;
                 item.UseLogging = _config.StandardSettings.StandardMonitorSettings.UseLogging;
                 item.Start();
@@ -980,15 +998,23 @@ namespace UnpackMonitor
         {
             if (FolderView.SelectedIndex != -1)
             {
-                monitorCollection[FolderView.SelectedIndex].KeepAlive = false;
-                monitorCollection[FolderView.SelectedIndex].ScanNow();
+                // The row's monitor goes by its id: a monitor whose folders are missing at startup is
+                // not loaded, so the rows and the monitors need not stand at the same index.
+                int monitorID = folderCollection[FolderView.SelectedIndex].MonitorID;
+                int monitorIndex = monitorCollection.FindIndex(m => m.MonitorID == monitorID);
+
+                if (monitorIndex != -1)
+                {
+                    monitorCollection[monitorIndex].KeepAlive = false;
+                    monitorCollection[monitorIndex].ScanNow();
+                }
 
                 List<int> deleteIndex = new List<int>();
 
                 int i = 0;
                 foreach (var file in fileCollection)
                 {
-                    if (file.MonitorID == monitorCollection[FolderView.SelectedIndex].MonitorID)
+                    if (file.MonitorID == monitorID)
                     {
                         deleteIndex.Add(i);
                     }
@@ -1001,7 +1027,8 @@ namespace UnpackMonitor
                     fileCollection.RemoveAt(deleteIndex[j] - j);
                 }
 
-                monitorCollection.RemoveAt(FolderView.SelectedIndex);
+                if (monitorIndex != -1)
+                    monitorCollection.RemoveAt(monitorIndex);
                 RarfilesView.Items.Refresh();
 
                 folderCollection.RemoveAt(FolderView.SelectedIndex);
@@ -1245,6 +1272,7 @@ namespace UnpackMonitor
                 tmpFolderViewItemWindow.UseOverWrite = monitorToEdit.UseOverwrite;
                 tmpFolderViewItemWindow.UseSeparateFolders = monitorToEdit.UseSeparateFolders;
                 tmpFolderViewItemWindow.MediaSize = monitorToEdit.MediaSize;
+                tmpFolderViewItemWindow.UseMediaSizeFilter = monitorToEdit.UseMediaSize;
                 if (monitorToEdit.FTPHost != null)
                 {
                     tmpFolderViewItemWindow.UnpackProtocol = 1;

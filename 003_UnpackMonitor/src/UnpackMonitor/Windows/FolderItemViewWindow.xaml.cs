@@ -46,7 +46,8 @@ namespace UnpackMonitor.Windows
             UnpackIsoFunctionality.IsChecked = UnpackIso;
             UnpackHjFilesFunctionality.IsChecked = UnpackHjFiles;
             UseNewFolder.IsChecked = UseSeparateFolders;
-            MediaSizeText.Text = MediaSize.ToString();
+            // Empty while the filter is off, as closing turns the filter on for any number here.
+            MediaSizeText.Text = UseMediaSizeFilter ? MediaSize.ToString() : "";
              // The delete mode is applied after the three delete flags, so it overrides them. An
              // undefined enum value throws here, while the window is loading.
              switch (deleteMode)
