@@ -155,7 +155,7 @@ namespace NorleTec
 
 		/// <summary>
 		/// Builds the menu and icon and shows them. Any exception, such as the icon file not being
-		/// found, is swallowed, so the tray may stay absent without any error reaching the caller.
+		/// found, is passed on, so the caller knows that no tray icon is shown.
 		/// </summary>
 		public void run(String name)
 		{
@@ -184,6 +184,7 @@ namespace NorleTec
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 		}
 
