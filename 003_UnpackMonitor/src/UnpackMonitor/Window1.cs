@@ -632,6 +632,7 @@ namespace UnpackMonitor
             }
             catch (Exception ex)
             {
+                Show(); // no tray icon to bring the window back from, so it stays in the taskbar
                 if (_config.StandardSettings.StandardMonitorSettings.UseLogging)
                 {
                     if (_config.StandardSettings.StandardMonitorSettings.UseDeveloperLog)
