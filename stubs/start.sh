@@ -27,7 +27,7 @@ for pair in unpacker-db:unpacker-user:unpacker-stub forum-db:forum-user:forum-st
 done
 mariadb -u root -e "$sql FLUSH PRIVILEGES;"
 for name in unpacker-db forum-db help-database; do
-  mariadb -u root "$name" <"$here/../003_UnpackMonitor/db/schema.sql"
+  mariadb -u root "$name" <"$here/../UnpackMonitor/db/schema.sql"
 done
 # The bug forum has its opening topic, as a forum that exists does; a new bug's thread follows it.
 mariadb -u root forum-db -e "INSERT INTO phpbb_topics (forum_id, topic_title, topic_poster, topic_time, topic_first_post_id, topic_first_poster_name)
