@@ -280,10 +280,10 @@ namespace UnpackMonitor
 
             if (e.Name == "addMonitor.txt")
             {
-                StreamReader swAddInfo = File.OpenText(fileWatcherPath + "addMonitor.txt");
-                addMonitorFolderAtStartup = swAddInfo.ReadLine();
-                addUnpackFolderAtStartup = swAddInfo.ReadLine();
-                swAddInfo.Close();
+                StreamReader srAddInfo = File.OpenText(fileWatcherPath + "addMonitor.txt");
+                addMonitorFolderAtStartup = srAddInfo.ReadLine();
+                addUnpackFolderAtStartup = srAddInfo.ReadLine();
+                srAddInfo.Close();
                 File.Delete(@"c:\addMonitor.txt");
 
                 addDirectoryFromArg(addMonitorFolderAtStartup, addUnpackFolderAtStartup, 10);
@@ -441,7 +441,7 @@ namespace UnpackMonitor
 
             if (File.Exists(@"c:\update.exe") && runUpdate)
             {
-                Process.Start(string.Format(@"c:\update.exe", new object[0]), updateLocation);
+                Process.Start(@"c:\update.exe", updateLocation);
             }
         }
 
@@ -1143,7 +1143,7 @@ namespace UnpackMonitor
 
         private void addDirectoryFromArg(string monitorPath, string destinationPath, int scanTime)
         {
-            UseMainThread addMonitorMainTreater = new UseMainThread(() =>
+            UseMainThread addMonitorHandler = new UseMainThread(() =>
                                                                         {
                                                                             if (!string.IsNullOrEmpty(monitorPath) &&
                                                                                 !string.IsNullOrEmpty(destinationPath) &&
@@ -1172,7 +1172,7 @@ namespace UnpackMonitor
                                                                             }
                                                                         });
 
-            Dispatcher.BeginInvoke(addMonitorMainTreater);
+            Dispatcher.BeginInvoke(addMonitorHandler);
         }
 
         private void Window1_ScanDone(int id, int time)
@@ -1182,7 +1182,7 @@ namespace UnpackMonitor
                 foreach (var item in folderCollection)
                 {
                     if (id == item.MonitorID)
-                        item.NextScan = string.Format(DateTime.Now.AddMinutes(time).ToShortTimeString(), "HH:mm");
+                        item.NextScan = DateTime.Now.AddMinutes(time).ToShortTimeString();
                 }
             });
 
@@ -1283,12 +1283,11 @@ namespace UnpackMonitor
                     tmpFolderViewItemWindow.FtpPortText.Text = monitorToEdit.FTPHost.Port.ToString();
                 }
 
-                List<string> temp = monitorToEdit.ApprovedFiles;
-                tmpFolderViewItemWindow.UnpackRar = temp.Contains(".rar") ? true : false;
-                tmpFolderViewItemWindow.UnpackZip = temp.Contains(".zip") ? true : false;
-                tmpFolderViewItemWindow.Unpack7Zip = temp.Contains(".7z") ? true : false;
-                tmpFolderViewItemWindow.UnpackIso = temp.Contains(".iso") ? true : false;
-                tmpFolderViewItemWindow.UnpackHjFiles = temp.Contains(".001") ? true : false;
+                tmpFolderViewItemWindow.UnpackRar = monitorToEdit.ApprovedFiles.Contains(".rar");
+                tmpFolderViewItemWindow.UnpackZip = monitorToEdit.ApprovedFiles.Contains(".zip");
+                tmpFolderViewItemWindow.Unpack7Zip = monitorToEdit.ApprovedFiles.Contains(".7z");
+                tmpFolderViewItemWindow.UnpackIso = monitorToEdit.ApprovedFiles.Contains(".iso");
+                tmpFolderViewItemWindow.UnpackHjFiles = monitorToEdit.ApprovedFiles.Contains(".001");
 
                 tmpFolderViewItemWindow.ShowDialog();
 
@@ -1426,8 +1425,8 @@ namespace UnpackMonitor
             {
                 try
                 {
-                    bool foundOne = false;
-                    Monitor ml = null;
+                    bool removeFromList = false;
+                    Monitor monitor = null;
 
                     if (rar.RarStatus == CompressedFile.Status.DONE || rar.RarStatus == CompressedFile.Status.BROKEN)
                     {
@@ -1436,9 +1435,9 @@ namespace UnpackMonitor
                             if (m.MonitorID == rar.MonitorID)
                             {
                                 if (m.DeleteFilesFromList)
-                                    foundOne = true;
+                                    removeFromList = true;
 
-                                ml = m;
+                                monitor = m;
                                 break;
                             }
                         }
@@ -1462,12 +1461,12 @@ namespace UnpackMonitor
 
                         #endregion
 
-                        if (rar.RarStatus == CompressedFile.Status.DONE && ml != null)
+                        if (rar.RarStatus == CompressedFile.Status.DONE && monitor != null)
                         {
                             try
                             {
-                                if (!string.IsNullOrEmpty(ml.LaunchProgram))
-                                    Process.Start(ml.LaunchProgram);
+                                if (!string.IsNullOrEmpty(monitor.LaunchProgram))
+                                    Process.Start(monitor.LaunchProgram);
                             }
                             catch (Exception ex)
                             {
@@ -1496,7 +1495,7 @@ namespace UnpackMonitor
                         q++;
                     }
 
-                    if (foundOne && listPos != -1)
+                    if (removeFromList && listPos != -1)
                     {
                         bool find = false;
                         foreach (var vHistoryItem in historyItems)
