@@ -764,7 +764,7 @@ namespace UnpackMonitor
                 Contact contact = (Contact)obj;
                 MailWrapper.MailWrapper mailWrapper = new MailWrapper.MailWrapper(ConstantStrings.MailAccount, ConstantStrings.MailPassword, ConstantStrings.SMTP, ConstantStrings.SMTPPort);
                 string forumThread = CreateNewThread(contact.Subject, contact.MailMessage, contact.ContactName);
-                mailWrapper.SendMail("unpackMonitor@sample-dev.example", "Bug " + contact.Subject, contact.MailMessage + "\n " + forumThread + "\nVersion: " + _config.Version, contact.ContactName, contact.From, "umlog.txt");
+                mailWrapper.SendMail("unpackMonitor@sample-dev.example", "Bug " + contact.Subject, contact.MailMessage + "\n " + forumThread + "\nVersion: " + _config.Version, contact.ContactName, contact.From, ErrorLogger.LogFile);
 
                 string email = string.Format("\nThank you for reporting a bug found in Unpack Monitor\nI constantly try to make the application better, and I appreciate every helping hand.\nI've created a thread on the bug forum, where you can read the answers and comment on this bug.\nThe thread link is: {0} \nI'll look over the issue, and comment the thread.\n\n// Sam Sample", !string.IsNullOrEmpty(forumThread) ? forumThread : "Error on collecting the link, please see http://sample-dev.example/unpackMonitor/forum/viewtopic.php?f=5 for the topic.");
 
